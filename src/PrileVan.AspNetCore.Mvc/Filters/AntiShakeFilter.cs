@@ -64,7 +64,7 @@ namespace PrileVan.AspNetCore.Mvc.Filters
                 {
                     if (_checkList == null)
                     {
-                        string antishake_check_config = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Content\\json\\antishake_check.json");
+                        string antishake_check_config = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Content", "json", "antishake_check.json");
                         if (File.Exists(antishake_check_config))
                         {
                             try
@@ -107,7 +107,7 @@ namespace PrileVan.AspNetCore.Mvc.Filters
                         if (_ignoreQueryParamList == null)
                         {
                             _ignoreQueryParamList = new List<string>();
-                            string antishake_ignore_config = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Content\\json\\antishake_queryparam_ignore.json");
+                            string antishake_ignore_config = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Content", "json", "antishake_queryparam_ignore.json");
                             if (File.Exists(antishake_ignore_config))
                             {
                                 try

@@ -110,7 +110,8 @@ namespace PrileVan.AspNetCore.Mvc.Extensions
         public static CurrentOrgLoginUserModel CurrentOrgUser(this HttpContext context)
         {
             var currentLoginUser = context.CurrentUser().Sid;
-            return RedisHelper.Get<CurrentOrgLoginUserModel>(GetLoginLinkOrgLoginKey(currentLoginUser));
+            var orgSid = RedisHelper.Get(GetLoginLinkOrgLoginKey(currentLoginUser));
+            return RedisHelper.Get<CurrentOrgLoginUserModel>(GetLoginKey(orgSid));
         }
 
         public static string GetBizAuthCode(this HttpContext context)
