@@ -24,8 +24,8 @@ builder.Services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme).AddJw
 builder.Services.AddControllers(options =>
 {
     options.Filters.Add<GlobalExceptionFilter>();
-    options.Filters.Add<ModelValidateActionFilter>();
     options.Filters.Add<AntiShakeFilter>();
+    options.Filters.Add<ModelValidateActionFilter>();
     options.Filters.Add<RefererCheckActionFilter>();
     options.Filters.Add<MonitorLogFilterAttribute>();
 });

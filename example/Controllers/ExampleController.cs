@@ -6,6 +6,7 @@ using Microsoft.Extensions.Configuration;
 using Newtonsoft.Json;
 using PrileVan.AspNetCore.Mvc.Attrs;
 using PrileVan.AspNetCore.Mvc.Extensions;
+using PrileVan.Core.Domain;
 
 namespace Example.Controllers
 {
@@ -77,7 +78,7 @@ namespace Example.Controllers
         }
 
         [HttpPost("orders")]
-        public IActionResult CreateOrder([FromBody] OrderRequest order) => JsonContent(order);
+        public IActionResult CreateOrder([FromBody] OrderRequest order) => JsonContent(new CallResult<OrderRequest> { Success = true, Data = order });
 
         [NoAntiShake]
         [HttpPost("orders/repeatable")]

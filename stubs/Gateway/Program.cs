@@ -25,6 +25,8 @@ var credentials = new SigningCredentials(new SymmetricSecurityKey(Encoding.UTF8.
 // 曾经登录过的用户名（微信扫码时视为已绑定）与已发出的 state
 var loggedIn = new ConcurrentDictionary<string, CurrentLoginUserModel>();
 var states = new ConcurrentDictionary<string, bool>();
+// 没有公司账号的用户名，运营网关拒绝其登录
+var usersWithoutOrgAccount = app.Configuration.GetSection("UsersWithoutOrgAccount").Get<string[]>() ?? new string[0];
 
 async Task<JObject> ReadBody(HttpRequest request)
 {
@@ -52,6 +54,8 @@ async Task<IResult> Login(HttpRequest request, Func<JObject, CurrentLoginUserMod
         return Answer(false, "用户名或密码不能为空");
 
     var user = create(body);
+    if (user == null)
+        return Answer(false, "该用户没有公司账号");
     user.UserId = BitConverter.ToInt32(MD5.HashData(Encoding.UTF8.GetBytes(userName))) & int.MaxValue;
     user.UserName = userName;
     user.StoreId = (long?)body["store_id"];
@@ -60,7 +64,7 @@ async Task<IResult> Login(HttpRequest request, Func<JObject, CurrentLoginUserMod
 
 app.MapPost("/service/auth/login", (HttpRequest request) => Login(request, body => loggedIn[(string)body["username"]] = new CurrentLoginUserModel()));
 
-app.MapPost("/operation/auth/login", (HttpRequest request) => Login(request, body => new CurrentOrgLoginUserModel
+app.MapPost("/operation/auth/login", (HttpRequest request) => Login(request, body => Array.IndexOf(usersWithoutOrgAccount, (string)body["username"]) >= 0 ? null : new CurrentOrgLoginUserModel
 {
     OrgId = Guid.Parse(request.Headers["brivelin-customer-id"]),
     LimitUseQty = app.Configuration.GetValue<int>("LimitUseQty")

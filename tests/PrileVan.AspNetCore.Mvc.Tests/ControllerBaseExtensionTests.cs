@@ -3,9 +3,11 @@ using System.IdentityModel.Tokens.Jwt;
 using System.Linq;
 using System.Net.Http;
 using System.Security.Claims;
+using System.Text;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.IdentityModel.Tokens;
 using Newtonsoft.Json.Linq;
 using PrileVan.Core.Domain;
 using Xunit;
@@ -38,6 +40,15 @@ namespace PrileVan.AspNetCore.Mvc.Tests
             Assert.NotEmpty((string)login["result"]["Data"]["access_token"]);
             Assert.Equal("alice", (string)login["user"]["UserName"]);
             Assert.Equal(3, (long)login["user"]["StoreId"]);
+        }
+
+        [Fact]
+        public async Task Login_OfAUserWithoutOrgAccount_StillSucceeds()
+        {
+            var login = await _factory.SendAsync(HttpMethod.Post, "/login", new { userName = "dave", password = "secret" });
+
+            Assert.True((bool)login["result"]["Success"]);
+            Assert.Equal("dave", (string)login["user"]["UserName"]);
         }
 
         [Fact]
@@ -77,14 +88,18 @@ namespace PrileVan.AspNetCore.Mvc.Tests
         }
 
         [Fact]
-        public async Task CurrentMallUser_ReadsIdFromJtiAndStoreFromShopId()
+        public async Task CurrentMallUser_ReadsIdFromJtiAndStoreFromShopId_OnlyFromASignedToken()
         {
-            var token = ExampleFactory.UnsignedJwt(new { jti = "{\"id\":42,\"username\":\"carol\"}" });
+            var jti = new Claim("jti", "{\"id\":42,\"username\":\"carol\"}");
+            var key = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(_factory.Services.GetRequiredService<IConfiguration>()["AppSettings:MallJwtSigningKey"]));
+            var token = new JwtSecurityTokenHandler().WriteToken(new JwtSecurityToken(claims: new[] { jti }, expires: DateTime.UtcNow.AddMinutes(5), signingCredentials: new SigningCredentials(key, SecurityAlgorithms.HmacSha256)));
 
             var user = await _factory.SendAsync(HttpMethod.Get, "/mall-user", null, ("authori-zation", token), ("shop-id", "7"));
+            var forged = await _factory.SendAsync(HttpMethod.Get, "/mall-user", null, ("authori-zation", ExampleFactory.UnsignedJwt(new { jti = jti.Value })));
 
             Assert.Equal(42, (long)user["UserId"]);
             Assert.Equal(7, (long)user["StoreId"]);
+            Assert.False((bool)forged["Success"]);
         }
 
         [Fact]

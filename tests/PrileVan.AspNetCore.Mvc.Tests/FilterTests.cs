@@ -28,7 +28,7 @@ namespace PrileVan.AspNetCore.Mvc.Tests
             await _factory.SendAsync(HttpMethod.Post, "/orders/repeatable", order);
             var repeated = await _factory.SendAsync(HttpMethod.Post, "/orders/repeatable", order);
 
-            Assert.Equal(order.product, (string)first["Product"]);
+            Assert.Equal(order.product, (string)first["Data"]["Product"]);
             Assert.Equal("请求正在处理，请稍后重试", (string)second["message"]);
             Assert.Equal(order.product, (string)repeated["Product"]);
         }
@@ -46,12 +46,14 @@ namespace PrileVan.AspNetCore.Mvc.Tests
         }
 
         [Fact]
-        public async Task ModelValidate_AnswersTheMessageOfTheMissingField()
+        public async Task ModelValidate_AnswersTheMessageOfTheMissingField_AlsoWhenTheSamePostIsRetried()
         {
             var result = await _factory.SendAsync(HttpMethod.Post, "/orders", new { quantity = 1 });
+            var retried = await _factory.SendAsync(HttpMethod.Post, "/orders", new { quantity = 1 });
 
             Assert.False((bool)result["success"]);
             Assert.Equal("商品不能为空", (string)result["message"]);
+            Assert.Equal("商品不能为空", (string)retried["message"]);
         }
 
         [Fact]

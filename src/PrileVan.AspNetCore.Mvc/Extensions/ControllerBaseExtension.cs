@@ -14,6 +14,8 @@ using PrileVan.Core.Extensions;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.IdentityModel.Tokens;
 using Newtonsoft.Json;
 
 namespace PrileVan.AspNetCore.Mvc.Extensions
@@ -129,7 +131,12 @@ namespace PrileVan.AspNetCore.Mvc.Extensions
 
 
             var result = JsonConvert.DeserializeAnonymousType(
-                ParseClaimsFromJwt((string) config.Value).FirstOrDefault(x => x.Type.ToLower() == "jti")?.Value ?? "{}",
+                new JwtSecurityTokenHandler().ValidateToken((string) config.Value, new TokenValidationParameters
+                {
+                    ValidateIssuer = false,
+                    ValidateAudience = false,
+                    IssuerSigningKey = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(context.RequestServices.GetRequiredService<IConfiguration>().GetValue<string>("AppSettings:MallJwtSigningKey")))
+                }, out _).Claims.FirstOrDefault(x => x.Type.ToLower() == "jti")?.Value ?? "{}",
                 new {id = 0, username = ""});
 
             var user = new CurrentLoginUserModel();
@@ -257,7 +264,7 @@ namespace PrileVan.AspNetCore.Mvc.Extensions
                 throw new PrileVanException("响应为空", EnumStateCode.出错);
 
             var loginResult = JsonConvert.DeserializeObject<CallResult<dynamic>>(loginContent);
-            if (!loginResult.Success) throw new PrileVanException(loginResult.Message, loginResult.Code);
+            if (!loginResult.Success) return new Tuple<CallResult<dynamic>, CurrentOrgLoginUserModel?>(loginResult, null);
 
             if (loginResult.Data == null || loginResult.Data.access_token == null)
                 throw new PrileVanException("响应内容为空", EnumStateCode.出错);

@@ -135,20 +135,21 @@ namespace PrileVan.AspNetCore.Mvc.Filters
                     var memoryKey = "request:" + getDeviceData.ToMd5();
                     httpContext.Items["request-data-item"] = getDeviceData;
 
-                    if (!_memoryCache.TryGetValue(memoryKey, out CallResult result))
+                    CallResult result;
+                    lock (_lockObj)
                     {
-                        var ms = new Random((int)DateTime.Now.Ticks).Next(0, 100);
-                        if (ms > 0) System.Threading.Thread.Sleep(ms);
-
-                        result = CallResult.Ok(null, "请求正在处理，请稍后重试", EnumStateCode.Error);
-
-                        _memoryCache.Set<CallResult>(memoryKey, result, TimeSpan.FromSeconds(LimitTime));
-
-                        var runningFlagKey = "running:" + memoryKey;
-                        if (!_memoryCache.TryGetValue(runningFlagKey, out object runningFlag))
+                        if (!_memoryCache.TryGetValue(memoryKey, out result))
                         {
-                            _memoryCache.Set(runningFlagKey, new object(), TimeSpan.FromSeconds(LimitTime));
-                            isNextStep = true;
+                            result = CallResult.Ok(null, "请求正在处理，请稍后重试", EnumStateCode.Error);
+
+                            _memoryCache.Set<CallResult>(memoryKey, result, TimeSpan.FromSeconds(LimitTime));
+
+                            var runningFlagKey = "running:" + memoryKey;
+                            if (!_memoryCache.TryGetValue(runningFlagKey, out object runningFlag))
+                            {
+                                _memoryCache.Set(runningFlagKey, new object(), TimeSpan.FromSeconds(LimitTime));
+                                isNextStep = true;
+                            }
                         }
                     }
 
@@ -178,7 +179,7 @@ namespace PrileVan.AspNetCore.Mvc.Filters
 
             if (requestData is RequestData getDeviceData)
             {
-                if (context.Result is JsonResult jsonResult && jsonResult.StatusCode == StatusCodes.Status200OK)
+                if (context.Result is JsonResult jsonResult && (jsonResult.StatusCode ?? StatusCodes.Status200OK) == StatusCodes.Status200OK)
                 {
                     var resultBase = JsonConvert.DeserializeObject<CallResultBase>(JsonConvert.SerializeObject(jsonResult.Value));
 
@@ -192,7 +193,7 @@ namespace PrileVan.AspNetCore.Mvc.Filters
                 }
                 else if (context.Result is ContentResult contentResult && !string.IsNullOrEmpty(contentResult.Content))
                 {
-                    if (contentResult.StatusCode == StatusCodes.Status200OK)
+                    if ((contentResult.StatusCode ?? StatusCodes.Status200OK) == StatusCodes.Status200OK)
                     {
                         var resultBase = JsonConvert.DeserializeObject<CallResultBase>(contentResult.Content);
                         if (resultBase != null && !resultBase.Success)
