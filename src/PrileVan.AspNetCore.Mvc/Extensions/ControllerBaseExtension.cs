@@ -118,7 +118,7 @@ namespace PrileVan.AspNetCore.Mvc.Extensions
 
         public static string GetBizAuthCode(this HttpContext context)
         {
-            var config = context.Request.Headers.FirstOrDefault(x => x.Key.ToUpper() == "BL-AUTH-CODE");
+            var config = context.Request.Headers.FirstOrDefault(x => x.Key.ToUpper() == RequestHeaderDefines.AUTH_CODE_HEADER);
 
             return config.Key == null ? null : (string) config.Value;
         }
@@ -136,7 +136,7 @@ namespace PrileVan.AspNetCore.Mvc.Extensions
                     ValidateIssuer = false,
                     ValidateAudience = false,
                     IssuerSigningKey = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(context.RequestServices.GetRequiredService<IConfiguration>().GetValue<string>("AppSettings:MallJwtSigningKey")))
-                }, out _).Claims.FirstOrDefault(x => x.Type.ToLower() == "jti")?.Value ?? "{}",
+                }, out _).Claims.FirstOrDefault(x => x.Type.ToLower() == JwtRegisteredClaimNames.Jti)?.Value ?? "{}",
                 new {id = 0, username = ""});
 
             var user = new CurrentLoginUserModel();
@@ -200,7 +200,7 @@ namespace PrileVan.AspNetCore.Mvc.Extensions
             var handler = new JwtSecurityTokenHandler();
             var jwtToken = handler.ReadToken(token) as JwtSecurityToken;
             var sid = jwtToken.Claims
-                .FirstOrDefault(claim => claim.Type == "http://schemas.xmlsoap.org/ws/2005/05/identity/claims/sid")
+                .FirstOrDefault(claim => claim.Type == ClaimTypes.Sid)
                 ?.Value;
 
             //尝试公司登录
@@ -216,7 +216,7 @@ namespace PrileVan.AspNetCore.Mvc.Extensions
                     var handlerOrg = new JwtSecurityTokenHandler();
                     var jwtTokenOrg = handlerOrg.ReadToken(orgResult) as JwtSecurityToken;
                     var sidOrg = jwtTokenOrg.Claims
-                        .FirstOrDefault(claim => claim.Type == "http://schemas.xmlsoap.org/ws/2005/05/identity/claims/sid")
+                        .FirstOrDefault(claim => claim.Type == ClaimTypes.Sid)
                         ?.Value;
 
                     var currentOrgUser = RedisHelper.Get<CurrentOrgLoginUserModel>(GetLoginKey(sidOrg));
@@ -273,7 +273,7 @@ namespace PrileVan.AspNetCore.Mvc.Extensions
             var handler = new JwtSecurityTokenHandler();
             var jwtToken = handler.ReadToken(token) as JwtSecurityToken;
             var sid = jwtToken.Claims
-                .FirstOrDefault(claim => claim.Type == "http://schemas.xmlsoap.org/ws/2005/05/identity/claims/sid")
+                .FirstOrDefault(claim => claim.Type == ClaimTypes.Sid)
                 ?.Value;
 
             //role here
@@ -345,7 +345,7 @@ namespace PrileVan.AspNetCore.Mvc.Extensions
                 var jwtToken = handler.ReadToken(token) as JwtSecurityToken;
 
                 var sid = jwtToken.Claims
-                .FirstOrDefault(claim => claim.Type == "http://schemas.xmlsoap.org/ws/2005/05/identity/claims/sid")
+                .FirstOrDefault(claim => claim.Type == ClaimTypes.Sid)
                 ?.Value;
                 result = RedisHelper.Get<CurrentLoginUserModel>(GetLoginKey(sid));
             }

@@ -81,7 +81,7 @@ namespace PrileVan.AspNetCore.Mvc.Filters
             if (context.ExceptionHandled == false)
             {
                 var result = new ContentResult();
-                result.StatusCode = 500;
+                result.StatusCode = StatusCodes.Status500InternalServerError;
                 result.Content = context.Exception.Message;
                 var tmpResult = new CallResult();
                 if (context.Exception is PrileVanException businessEx)
@@ -100,7 +100,7 @@ namespace PrileVan.AspNetCore.Mvc.Filters
                     tmpResult.Message = message;
                 }
 
-                result.StatusCode = 200;
+                result.StatusCode = StatusCodes.Status200OK;
                 result.Content = JsonConvert.SerializeObject(tmpResult);
                 context.Result = result;
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;
 using Microsoft.Extensions.Configuration;
@@ -60,14 +61,14 @@ namespace PrileVan.AspNetCore.Mvc.Filters
                 {
                     context.Result = new JsonResult(new CallResultBase() { Message = "不支持的打开方式", Code = EnumStateCode.警告, Success = false })
                     {
-                        StatusCode = 412,
+                        StatusCode = StatusCodes.Status412PreconditionFailed,
                         ContentType="application/json"
                     };
                     return;
                 }
                 context.Result = new ContentResult
                 {
-                    StatusCode = 412,
+                    StatusCode = StatusCodes.Status412PreconditionFailed,
                     Content = "<html><head><meta http-equiv=\"Content-Type\" content=\"text/html; charset=utf-8\" /></head><body><h2>不支持的打开方式</h2></body></html>",
                     ContentType = "text/html"
                 };
