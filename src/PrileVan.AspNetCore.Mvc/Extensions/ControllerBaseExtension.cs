@@ -84,8 +84,8 @@ namespace PrileVan.AspNetCore.Mvc.Extensions
         {
             var authorization = string.Empty;
             //先读取headers
-            var config = context.Request.Headers.FirstOrDefault(x => x.Key.ToLower() == "authorization");
-            if (config.Key == null)
+            var authorizationHeader = context.Request.Headers.FirstOrDefault(x => x.Key.ToLower() == "authorization");
+            if (authorizationHeader.Key == null)
                 //若没有从headers读取，则读取url的参数
                 if (context.Request.QueryString.HasValue)
                 {
@@ -99,7 +99,7 @@ namespace PrileVan.AspNetCore.Mvc.Extensions
                     }
                 }
 
-            if (!string.IsNullOrEmpty((string) config.Value)) authorization = (string) config.Value;
+            if (!string.IsNullOrEmpty((string) authorizationHeader.Value)) authorization = (string) authorizationHeader.Value;
 
             if (string.IsNullOrEmpty(authorization))
                 throw new PrileVanException("未找到授权信息", EnumStateCode.网关请求用户授权信息不存在);
@@ -111,27 +111,27 @@ namespace PrileVan.AspNetCore.Mvc.Extensions
 
         public static CurrentOrgLoginUserModel CurrentOrgUser(this HttpContext context)
         {
-            var currentLoginUser = context.CurrentUser().Sid;
-            var orgSid = RedisHelper.Get(GetLoginLinkOrgLoginKey(currentLoginUser));
+            var currentLoginSid = context.CurrentUser().Sid;
+            var orgSid = RedisHelper.Get(GetLoginLinkOrgLoginKey(currentLoginSid));
             return RedisHelper.Get<CurrentOrgLoginUserModel>(GetLoginKey(orgSid));
         }
 
         public static string GetBizAuthCode(this HttpContext context)
         {
-            var config = context.Request.Headers.FirstOrDefault(x => x.Key.ToUpper() == RequestHeaderDefines.AUTH_CODE_HEADER);
+            var authCodeHeader = context.Request.Headers.FirstOrDefault(x => x.Key.ToUpper() == RequestHeaderDefines.AUTH_CODE_HEADER);
 
-            return config.Key == null ? null : (string) config.Value;
+            return authCodeHeader.Key == null ? null : (string) authCodeHeader.Value;
         }
 
         public static CurrentLoginUserModel CurrentMallUser(this HttpContext context)
         {
-            var config = context.Request.Headers.FirstOrDefault(x => x.Key.ToLower() == "authori-zation");
-            if (config.Key == null) throw new PrileVanException("未找到授权信息", EnumStateCode.网关请求用户授权信息不存在);
-            var config2 = context.Request.Headers.FirstOrDefault(x => x.Key.ToLower() == "shop-id");
+            var authorizationHeader = context.Request.Headers.FirstOrDefault(x => x.Key.ToLower() == "authori-zation");
+            if (authorizationHeader.Key == null) throw new PrileVanException("未找到授权信息", EnumStateCode.网关请求用户授权信息不存在);
+            var shopIdHeader = context.Request.Headers.FirstOrDefault(x => x.Key.ToLower() == "shop-id");
 
 
             var result = JsonConvert.DeserializeAnonymousType(
-                new JwtSecurityTokenHandler().ValidateToken((string) config.Value, new TokenValidationParameters
+                new JwtSecurityTokenHandler().ValidateToken((string) authorizationHeader.Value, new TokenValidationParameters
                 {
                     ValidateIssuer = false,
                     ValidateAudience = false,
@@ -141,7 +141,7 @@ namespace PrileVan.AspNetCore.Mvc.Extensions
 
             var user = new CurrentLoginUserModel();
             if (result != null) user.UserId = result.id;
-            if (config2.Key != null) user.StoreId = Convert.ToInt64((string) config2.Value);
+            if (shopIdHeader.Key != null) user.StoreId = Convert.ToInt64((string) shopIdHeader.Value);
 
             return user;
         }

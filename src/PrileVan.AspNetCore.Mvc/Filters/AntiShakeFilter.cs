@@ -95,7 +95,7 @@ namespace PrileVan.AspNetCore.Mvc.Filters
                     httpContext.Request.Body.Position = 0;
                     var streamReader = new StreamReader(httpContext.Request.Body);
 
-                    RequestData getDeviceData = new RequestData
+                    RequestData requestData = new RequestData
                     {
                         Url = request.GetUrlPath(),
                         ClientId = httpContext.Request.Headers.FirstOrDefault(t => t.Key.ToLower() == "anti-shake-client-id").Value,
@@ -124,16 +124,16 @@ namespace PrileVan.AspNetCore.Mvc.Filters
 
                     _ignoreQueryParamList.ForEach((paramName) =>
                     {
-                        Match matchObj = Regex.Match(getDeviceData.Url, $"[\\?\\&]+{paramName}=[^&]+");
+                        Match matchObj = Regex.Match(requestData.Url, $"[\\?\\&]+{paramName}=[^&]+");
                         if (matchObj.Success)
                         {
                             string paramStr = matchObj.Value.TrimStart('?');
-                            getDeviceData.Url = getDeviceData.Url.Replace(paramStr, "");
+                            requestData.Url = requestData.Url.Replace(paramStr, "");
                         }
                     });
 
-                    var memoryKey = "request:" + getDeviceData.ToMd5();
-                    httpContext.Items["request-data-item"] = getDeviceData;
+                    var memoryKey = "request:" + requestData.ToMd5();
+                    httpContext.Items["request-data-item"] = requestData;
 
                     CallResult result;
                     lock (_lockObj)
@@ -175,9 +175,9 @@ namespace PrileVan.AspNetCore.Mvc.Filters
 
         public override async Task OnResultExecutionAsync(ResultExecutingContext context, ResultExecutionDelegate next)
         {
-            var requestData = context.HttpContext.Items.ContainsKey("request-data-item") ? context.HttpContext.Items["request-data-item"] : null;
+            var requestDataItem = context.HttpContext.Items.ContainsKey("request-data-item") ? context.HttpContext.Items["request-data-item"] : null;
 
-            if (requestData is RequestData getDeviceData)
+            if (requestDataItem is RequestData requestData)
             {
                 if (context.Result is JsonResult jsonResult && (jsonResult.StatusCode ?? StatusCodes.Status200OK) == StatusCodes.Status200OK)
                 {
@@ -185,7 +185,7 @@ namespace PrileVan.AspNetCore.Mvc.Filters
 
                     if (resultBase != null && !resultBase.Success)
                     {
-                        var memoryKey = "request:" + getDeviceData.ToMd5();
+                        var memoryKey = "request:" + requestData.ToMd5();
                         _memoryCache.Remove(memoryKey);
                         var runningFlagKey = "running:" + memoryKey;
                         _memoryCache.Remove(runningFlagKey);
@@ -198,7 +198,7 @@ namespace PrileVan.AspNetCore.Mvc.Filters
                         var resultBase = JsonConvert.DeserializeObject<CallResultBase>(contentResult.Content);
                         if (resultBase != null && !resultBase.Success)
                         {
-                            var memoryKey = "request:" + getDeviceData.ToMd5();
+                            var memoryKey = "request:" + requestData.ToMd5();
                             _memoryCache.Remove(memoryKey);
                             var runningFlagKey = "running:" + memoryKey;
                             _memoryCache.Remove(runningFlagKey);

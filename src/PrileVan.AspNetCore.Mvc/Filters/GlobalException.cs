@@ -39,7 +39,7 @@ namespace PrileVan.AspNetCore.Mvc.Filters
         /// <summary>
         /// 监控Log项
         /// </summary>
-        const string LogInfoItemNme = "GlobalException";
+        const string LogInfoItemName = "GlobalException";
         /// <summary>
         /// 动作拦截处理
         /// </summary>
@@ -60,17 +60,17 @@ namespace PrileVan.AspNetCore.Mvc.Filters
                 logInfo.RequestBody = await stream.ReadToEndAsync();
                 request.Body.Seek(0, System.IO.SeekOrigin.Begin);
             }
-            context.HttpContext.Items[LogInfoItemNme] = logInfo;
+            context.HttpContext.Items[LogInfoItemName] = logInfo;
 
             await base.OnActionExecutionAsync(context, next);
         }
 
         public async Task OnExceptionAsync(ExceptionContext context)
         {
-            var requestData = context.HttpContext.Items.ContainsKey("request-data-item") ? context.HttpContext.Items["request-data-item"] : null;
-            if (requestData is RequestData getDeviceData)
+            var requestDataItem = context.HttpContext.Items.ContainsKey("request-data-item") ? context.HttpContext.Items["request-data-item"] : null;
+            if (requestDataItem is RequestData requestData)
             {
-                var memoryKey = "request:" + getDeviceData.ToMd5();
+                var memoryKey = "request:" + requestData.ToMd5();
                 _memoryCache.Remove(memoryKey);
                 var runningFlagKey = "running:" + memoryKey;
                 _memoryCache.Remove(runningFlagKey);
@@ -106,7 +106,7 @@ namespace PrileVan.AspNetCore.Mvc.Filters
 
                 object logItemInfo = null;
                 bool isSuccess = false;
-                if (context.HttpContext.Items.TryGetValue(LogInfoItemNme, out logItemInfo))
+                if (context.HttpContext.Items.TryGetValue(LogInfoItemName, out logItemInfo))
                 {
                     if (logItemInfo is RequestResponseLog logInfo)
                     {

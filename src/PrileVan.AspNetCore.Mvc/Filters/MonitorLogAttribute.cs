@@ -19,7 +19,7 @@ namespace PrileVan.AspNetCore.Mvc.Filters
         /// <summary>
         /// 监控Log项
         /// </summary>
-        const string LogInfoItemNme = "MonitorLog";
+        const string LogInfoItemName = "MonitorLog";
         /// <summary>
         /// 记录监控日志
         /// </summary>
@@ -57,7 +57,7 @@ namespace PrileVan.AspNetCore.Mvc.Filters
                 logInfo.RequestBody = await stream.ReadToEndAsync();
                 request.Body.Position = 0;
             }
-            context.HttpContext.Items[LogInfoItemNme] = logInfo;
+            context.HttpContext.Items[LogInfoItemName] = logInfo;
 
             await base.OnActionExecutionAsync(context, next);
         }
@@ -72,7 +72,7 @@ namespace PrileVan.AspNetCore.Mvc.Filters
 
             if (result != null || contentResult!=null || jsonResult != null)
             {
-                if (context.HttpContext.Items.TryGetValue(LogInfoItemNme, out logItemInfo))
+                if (context.HttpContext.Items.TryGetValue(LogInfoItemName, out logItemInfo))
                 {
                     if (logItemInfo is RequestResponseLog logInfo)
                     {

@@ -31,9 +31,9 @@ namespace PrileVan.AspNetCore.Mvc.Filters
                 _refererIgnoreUrlPaths = refererIgnoreUrlPaths.Split(';').Select(x => x.ToLower()).ToList();
 
             _refererAssignUrlPaths = new List<string>();
-            refererIgnoreUrlPaths = configuration.GetValue<string>("AppSettings:RefererAssignUrlPaths");
-            if (!string.IsNullOrEmpty(refererIgnoreUrlPaths))
-                _refererAssignUrlPaths = refererIgnoreUrlPaths.Split(';').Select(x => x.ToLower()).ToList();
+            string refererAssignUrlPaths = configuration.GetValue<string>("AppSettings:RefererAssignUrlPaths");
+            if (!string.IsNullOrEmpty(refererAssignUrlPaths))
+                _refererAssignUrlPaths = refererAssignUrlPaths.Split(';').Select(x => x.ToLower()).ToList();
 
             _isIgnoreAjaxRequest = configuration.GetValue<bool>("AppSettings:RefererIgnoreAjaxRequest");
         }
