@@ -99,7 +99,7 @@ namespace PrileVan.AspNetCore.Mvc.Extensions
                     }
                 }
 
-            if (!string.IsNullOrEmpty((string) authorizationHeader.Value)) authorization = (string) authorizationHeader.Value;
+            if (!string.IsNullOrEmpty(authorizationHeader.Value)) authorization = authorizationHeader.Value;
 
             if (string.IsNullOrEmpty(authorization))
                 throw new PrileVanException("未找到授权信息", EnumStateCode.网关请求用户授权信息不存在);
@@ -131,7 +131,7 @@ namespace PrileVan.AspNetCore.Mvc.Extensions
 
 
             var result = JsonConvert.DeserializeAnonymousType(
-                new JwtSecurityTokenHandler().ValidateToken((string) authorizationHeader.Value, new TokenValidationParameters
+                new JwtSecurityTokenHandler().ValidateToken(authorizationHeader.Value, new TokenValidationParameters
                 {
                     ValidateIssuer = false,
                     ValidateAudience = false,

@@ -56,9 +56,9 @@ namespace PrileVan.AspNetCore.Mvc.Filters
             if (request.Method.ToLower().Equals("post"))
             {
                 var stream = new StreamReader(request.Body);
-                request.Body.Seek(0, System.IO.SeekOrigin.Begin);
+                request.Body.Seek(0, SeekOrigin.Begin);
                 logInfo.RequestBody = await stream.ReadToEndAsync();
-                request.Body.Seek(0, System.IO.SeekOrigin.Begin);
+                request.Body.Seek(0, SeekOrigin.Begin);
             }
             context.HttpContext.Items[LogInfoItemName] = logInfo;
 
@@ -95,9 +95,8 @@ namespace PrileVan.AspNetCore.Mvc.Filters
                 }
                 else
                 {
-                    var message = EnumStateCode.InternalServerError.ToDescription();
                     tmpResult.Code = EnumStateCode.InternalServerError;
-                    tmpResult.Message = message;
+                    tmpResult.Message = EnumStateCode.InternalServerError.ToDescription();
                 }
 
                 result.StatusCode = StatusCodes.Status200OK;

@@ -66,9 +66,9 @@ namespace PrileVan.AspNetCore.Mvc.Filters
         {
             object logItemInfo = null;
 
-            Microsoft.AspNetCore.Mvc.ObjectResult result = context.Result as Microsoft.AspNetCore.Mvc.ObjectResult;
-            Microsoft.AspNetCore.Mvc.ContentResult contentResult = context.Result as Microsoft.AspNetCore.Mvc.ContentResult;
-            Microsoft.AspNetCore.Mvc.JsonResult jsonResult = context.Result as Microsoft.AspNetCore.Mvc.JsonResult;
+            ObjectResult result = context.Result as ObjectResult;
+            ContentResult contentResult = context.Result as ContentResult;
+            JsonResult jsonResult = context.Result as JsonResult;
 
             if (result != null || contentResult!=null || jsonResult != null)
             {
@@ -90,7 +90,7 @@ namespace PrileVan.AspNetCore.Mvc.Filters
                             logInfo.ResponseBody = JsonConvert.SerializeObject(jsonResult.Value);
                         }
 
-                        _logger.LogDebug((logInfo.ToString())??"");
+                        _logger.LogDebug(logInfo.ToString());
                     }
                 }
             }
